@@ -64,7 +64,7 @@ public static class SettingsStore
         if (settings.BackendBaseUrl == "http://203.0.113.10" ||
             settings.BackendBaseUrl == "https://203.0.113.10")
         {
-            settings = settings with { BackendBaseUrl = "https://api.screenlens.example" };
+            settings = settings with { BackendBaseUrl = "https://api.backend.example" };
         }
 
         if (settings.Model == "google/gemma-4-e4b" ||
