@@ -27,9 +27,9 @@ public interface IDeviceTokenStore
 public interface IAuthTokenStore
 {
     /// <summary>
-    /// Reads the token set.
+    /// Reads the token set, or null when no account session is saved.
     /// </summary>
-    AuthTokenSet ReadTokenSet();
+    AuthTokenSet? ReadTokenSet();
 
     /// <summary>
     /// Saves the token set.
