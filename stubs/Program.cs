@@ -180,7 +180,7 @@ app.MapGet("/api/v1/releases/latest", (HttpRequest request, string platform, str
             platform,
             channel,
             latest_version = latestVersion,
-            client_version = MinimumClientVersion,
+            minimum_client_version = MinimumClientVersion,
             update_available = clientVersion < Version.Parse(latestVersion),
             download_url = $"{request.Scheme}://{request.Host}/downloads/{channel}/{platform}/{latestVersion}",
             release_notes = $"Stand-in release {latestVersion}.",

@@ -10,7 +10,7 @@ public class ReleaseClientTests
     public async Task GetLatestSendsTheClientVersionAndReadsTheRelease()
     {
         var server = new FakeServer((_, _) => FakeServer.Json(
-            """{"platform":"win-x64","channel":"stable","latest_version":"1.2.0","client_version":"1.0.0","update_available":true,"download_url":"http://backend.test/d","release_notes":"Fixes","published_at":"2026-12-01T00:00:00Z"}"""));
+            """{"platform":"win-x64","channel":"stable","latest_version":"1.2.0","client_version":"1.1.0 beta","minimum_client_version":"1.0.0","update_available":true,"download_url":"http://backend.test/d","release_notes":"Fixes","published_at":"2026-12-01T00:00:00Z"}"""));
 
         var release = await new ScreenLensReleaseClient(server.Client).GetLatestAsync(Settings, "1.1.0 beta", cancellationToken: CancellationToken.None);
 

@@ -88,7 +88,7 @@ public sealed class ScreenLensReleaseClient
             Platform: GetString(root, "platform"),
             Channel: GetString(root, "channel"),
             LatestVersion: GetString(root, "latest_version"),
-            MinimumClientVersion: GetString(root, "client_version"),
+            MinimumClientVersion: GetString(root, "minimum_client_version"),
             UpdateAvailable: GetBool(root, "update_available"),
             DownloadUrl: GetString(root, "download_url"),
             ReleaseNotes: GetString(root, "release_notes"),
