@@ -22,7 +22,7 @@ public class ReleaseClientTests
 
     [Theory]
     [InlineData(503, "Service Unavailable", "HTTP 503", true)]
-    [InlineData(503, """{"code":"maintenance","message":"Down for maintenance."}""", "maintenance", false)]
+    [InlineData(503, """{"code":"maintenance","message":"Down for maintenance."}""", "maintenance", true)]
     [InlineData(0, "", "network_error", true)]
     public async Task FailuresBecomeReleaseRequestExceptions(int status, string body, string code, bool retryable)
     {

@@ -240,8 +240,7 @@ public sealed class ScreenLensGatewayClient(
     {
         var code = $"HTTP {(int)statusCode}";
         var message = "Backend request failed.";
-        // The status-based guess applies only to non-JSON bodies; a parsed JSON body always
-        // replaces it with its "retryable" flag, false when absent.
+        // The status-based guess stays unless the JSON body carries its own "retryable" flag.
         var retryable = (int)statusCode >= 500 || statusCode == HttpStatusCode.RequestTimeout || statusCode == HttpStatusCode.TooManyRequests;
         var requestId = string.Empty;
         var userAction = string.Empty;
@@ -252,7 +251,11 @@ public sealed class ScreenLensGatewayClient(
             var root = document.RootElement;
             code = GetString(root, "code", code);
             message = GetString(root, "message", message);
-            retryable = GetBool(root, "retryable");
+            if (root.TryGetProperty("retryable", out var flag) && flag.ValueKind is JsonValueKind.True or JsonValueKind.False)
+            {
+                retryable = flag.GetBoolean();
+            }
+
             requestId = GetString(root, "request_id");
             userAction = GetString(root, "user_action");
         }

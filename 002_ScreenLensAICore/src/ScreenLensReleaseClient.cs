@@ -108,9 +108,11 @@ public sealed class ScreenLensReleaseClient
             using var document = JsonDocument.Parse(body);
             code = GetString(document.RootElement, "code", code);
             message = GetString(document.RootElement, "message", message);
-            // Once the body parses, its flag replaces the status-based value. A JSON body without
-            // "retryable": true makes even a 503 non-retryable.
-            retryable = GetBool(document.RootElement, "retryable");
+            // A "retryable" flag in the body replaces the status-based value; without one it stays.
+            if (document.RootElement.TryGetProperty("retryable", out var flag) && flag.ValueKind is JsonValueKind.True or JsonValueKind.False)
+            {
+                retryable = flag.GetBoolean();
+            }
         }
         catch (JsonException)
         {
