@@ -263,12 +263,12 @@ public sealed class ScreenLensGatewayClient(
         {
         }
 
-        // The timeout flag is true for retryable errors, provider errors, 5xx, 408 and 429. For
-        // example, a 503 with a JSON body where retryable is false still gets timeout set.
-        var timeout = retryable || code.Equals("provider_error", StringComparison.OrdinalIgnoreCase) || (int)statusCode >= 500 ||
+        // Direct fallback is allowed for retryable errors, provider errors, 5xx, 408 and 429. For
+        // example, a 503 with a JSON body where retryable is false still allows it.
+        var canDirectFallback = retryable || code.Equals("provider_error", StringComparison.OrdinalIgnoreCase) || (int)statusCode >= 500 ||
             statusCode == HttpStatusCode.RequestTimeout || statusCode == HttpStatusCode.TooManyRequests;
-        // Auth, quota, subscription and input-validation failures are never flagged as timeouts,
-        // even when the status would otherwise mark them.
+        // Auth, quota, subscription and input-validation failures never allow direct fallback,
+        // even when the status would otherwise allow it.
         if (statusCode == HttpStatusCode.Unauthorized ||
             code == "trial_limit_reached" ||
             code == "subscription_required" ||
@@ -277,10 +277,10 @@ public sealed class ScreenLensGatewayClient(
             code == "prompt_too_long" ||
             code == "invalid_request")
         {
-            timeout = false;
+            canDirectFallback = false;
         }
 
-        return new GatewayRequestException(code, message, retryable, timeout, requestId, userAction, null);
+        return new GatewayRequestException(code, message, retryable, canDirectFallback, requestId, userAction, null);
     }
 
     private static Uri CreateUri(AppSettings settings, string path) =>
