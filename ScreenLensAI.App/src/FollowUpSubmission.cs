@@ -22,7 +22,6 @@ using DataFormats = System.Windows.DataFormats;
 using DragEventArgs = System.Windows.DragEventArgs;
 using DragEventHandler = System.Windows.DragEventHandler;
 using ListViewItem = System.Windows.Controls.ListViewItem;
-using MediaHly = System.Windows.Media.Imaging.BitmapImage;
 using Path = System.IO.Path;
 
 namespace ScreenLensAI.App;
