@@ -152,11 +152,11 @@ public sealed class ScreenLensGatewayClient(
                 catch (AuthRequestException)
                 {
                     authTokenStore?.ClearTokenSet();
-                    throw new GatewayRequestException("auth_required", "Session expired. Please sign in again.", false, false, "", "", null);
+                    throw new GatewayRequestException("auth_required", "Session expired. Please sign in again.", false, false);
                 }
             }
 
-            throw new GatewayRequestException("auth_required", "Session expired. Please sign in again.", false, false, "", "", null);
+            throw new GatewayRequestException("auth_required", "Session expired. Please sign in again.", false, false);
         }
 
         // Reached only when no account session is stored.
@@ -190,7 +190,7 @@ public sealed class ScreenLensGatewayClient(
         var token = GetString(document.RootElement, "token");
         if (string.IsNullOrWhiteSpace(token))
         {
-            throw GatewayRequestException.Technical("invalid_token_response", "Backend returned no device token.", null);
+            throw GatewayRequestException.Technical("invalid_token_response", "Backend returned no device token.");
         }
 
         tokenStore.SaveToken(token);
@@ -214,7 +214,7 @@ public sealed class ScreenLensGatewayClient(
         var answer = GetString(root, "answer");
         if (string.IsNullOrWhiteSpace(answer))
         {
-            throw GatewayRequestException.Technical("invalid_answer_response", "Backend returned no assistant message.", null);
+            throw GatewayRequestException.Technical("invalid_answer_response", "Backend returned no assistant message.");
         }
 
         // Without a "usage" object the counts are TokenUsage.Empty; inside it, absent or
@@ -280,7 +280,7 @@ public sealed class ScreenLensGatewayClient(
             canDirectFallback = false;
         }
 
-        return new GatewayRequestException(code, message, retryable, canDirectFallback, requestId, userAction, null);
+        return new GatewayRequestException(code, message, retryable, canDirectFallback, requestId, userAction);
     }
 
     private static Uri CreateUri(AppSettings settings, string path) =>
